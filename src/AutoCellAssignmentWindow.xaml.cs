@@ -134,6 +134,16 @@ namespace ForceView
             });
         }
 
+        /// <summary>
+        /// The orchestrator outlives this window, so its handlers and the scan end with it.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            StopScanning();
+            UnsubscribeFromOrchestrator();
+            base.OnClosed(e);
+        }
+
         private void StopScanning()
         {
             if (_watcher == null) return;
@@ -373,7 +383,7 @@ namespace ForceView
                 // those changes from re-entering this handler.
                 RefreshCornerAssignments();
 
-                StatusText.Text = newCorner == Corner.None
+                StatusText.Text = newCorner == Corner.Unassigned
                     ? $"{item.Name} is no longer assigned to a corner."
                     : $"{item.Name} assigned to {newCorner}.";
             }

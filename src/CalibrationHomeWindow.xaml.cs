@@ -206,7 +206,7 @@ namespace ForceView
             var corners = AppServices.CornerStore.GetAll()
                 .Where(pair => AppServices.BleOrchestrator.IsConnected(pair.Key))
                 .Select(pair => pair.Value)
-                .Where(corner => corner != Models.Corner.None)
+                .Where(corner => corner != Models.Corner.Unassigned)
                 .Distinct()
                 .ToArray();
 

@@ -120,13 +120,13 @@ namespace ForceView
             ConnectedCountText.Text =
                 connected + " of 4";
 
-            // Lists each assigned corner once, in enum order, leaving out Unknown.
+            // Lists each assigned corner once, in enum order, leaving out Unassigned.
             string[] assigned =
                 AppServices
                     .CornerStore
                     .GetAll()
                     .Values
-                    .Where(corner => corner != Corner.Unknown)
+                    .Where(corner => corner != Models.Corner.Unassigned)
                     .Distinct()
                     .OrderBy(corner => corner)
                     .Select(corner => corner.ToString())

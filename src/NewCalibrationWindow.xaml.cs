@@ -317,13 +317,13 @@ namespace ForceView
                 return false; // false
             }
 
-            // Ready only when the count of connected cells with a corner other than None equals
+            // Ready only when the count of connected cells with a corner other than Unassigned equals
             // the connected count. For example, 3 connected with 2 assigned gives 2 ≠ 3, so not
             // ready.
             return AppServices.CornerStore
                 .GetAll()
                 .Count(pair =>
-                    pair.Value != Corner.None && // Corner.None
+                    pair.Value != Corner.Unassigned &&
                     AppServices.BleOrchestrator.IsConnected(pair.Key)) == connectedCount;
         }
 

@@ -602,7 +602,7 @@ namespace ForceView.Bluetooth
 
                     await command(client);
 
-                    results.Add(new BleDemoCommandResult(client.BluetoothAddress, deviceName, true));
+                    results.Add(new BleDemoCommandResult(client.BluetoothAddress, deviceName, true, null));
                 }
                 catch (Exception ex)
                 {

@@ -797,9 +797,12 @@ namespace ForceView.Bluetooth
             }
             else
             {
-                // NaN marks that no current reading exists once the link drops.
+                // NaN marks that no current reading exists once the link drops. Only a drop of an
+                // established link counts as lost; a connect still in progress fails on its own.
                 LastForceTons = float.NaN;
-                SetState(BleConnectionState.Disconnected);
+                SetState(State == BleConnectionState.Connected
+                    ? BleConnectionState.ConnectionLost
+                    : BleConnectionState.Disconnected);
             }
         }
 

@@ -40,7 +40,7 @@ namespace ForceView.Bluetooth
 		public AutoCellConfig Config { get; private set; }
 	}
 
-	/// <summary>Event args for BLE connection state change (Connecting, Connected, Disconnected).</summary>
+	/// <summary>Event args for BLE connection state change (Connecting, Connected, Disconnected, ConnectionLost).</summary>
 	public sealed class BleConnectionStateEventArgs : EventArgs
 	{
 		public BleConnectionStateEventArgs(ulong bluetoothAddress, BleConnectionState state)
@@ -78,6 +78,11 @@ namespace ForceView.Bluetooth
 		/// </summary>
 		Disconnected,
 		Connecting,
-		Connected
+		Connected,
+		/// <summary>
+		/// An established link dropped without the program asking for it; the orchestrator then
+		/// tries to reconnect.
+		/// </summary>
+		ConnectionLost
 	}
 }

@@ -628,7 +628,7 @@ namespace ForceView.Bluetooth
             packet[0] = address;
             if (commandBytes.Length > 0)
             {
-                Buffer.BlockCopy(commandBytes, 0, packet, 1, commandBytes.Length);
+                System.Buffer.BlockCopy(commandBytes, 0, packet, 1, commandBytes.Length);
             }
             return Rv2Crc16.Append(packet);
         }
