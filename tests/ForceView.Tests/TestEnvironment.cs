@@ -20,7 +20,6 @@ namespace ForceView.Tests
             string folder = Path.Combine(Path.GetTempPath(), "ForceView.Tests." + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
         }
 
         public static string DataFolder
