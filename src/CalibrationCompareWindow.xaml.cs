@@ -558,6 +558,7 @@ namespace ForceView {
                 Draft.HitRecords = new System.Collections.Generic.List<CalibrationHitRecord>();
 
             Draft.HitRecords.Add(record);
+            UpdateButtonStates();
             // Next becomes available once three hits exist, which matches the check in
             // NextButton_Click.
             NextButton.IsEnabled = _hits.Count >= 3;

@@ -47,13 +47,13 @@ namespace ForceView.Bluetooth
         }
 
         /// <summary>
-        /// A request frame is the address character, '+', the command character and CR, the same
-        /// framing as BuildSimulatedPeakCommand. For example, the peak request for address 1 is
-        /// "1+N\r".
+        /// A request frame is the address character, '+', the command character, "(??)" and CR, the
+        /// same framing as BuildSimulatedPeakCommand. For example, the peak request for address 1 is
+        /// "1+N(??)\r".
         /// </summary>
         private static byte[] BuildRequest(int address, char command)
         {
-            return Encoding.ASCII.GetBytes(new[] { (char)AddressToAscii(address), '+', command, '\r' });
+            return Encoding.ASCII.GetBytes((char)AddressToAscii(address) + "+" + command + "(??)\r");
         }
     }
 }

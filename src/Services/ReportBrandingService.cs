@@ -27,8 +27,26 @@ namespace ForceView.Services
             get { return _logoPath; }
         }
 
+        /// <summary>
+        /// Refuses, keeping the logo in use, a file that does not start as a PNG, JPEG or BMP does.
+        /// </summary>
         public void SetCustomLogo(string sourcePath)
         {
+            byte[] header = new byte[8];
+            int length;
+            using (FileStream stream = File.OpenRead(sourcePath))
+            {
+                length = stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false);
+            }
+
+            ReadOnlySpan<byte> start = header.AsSpan(0, length);
+            if (!start.StartsWith(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A })
+                && !start.StartsWith(new byte[] { 0xFF, 0xD8, 0xFF })
+                && !start.StartsWith(new byte[] { 0x42, 0x4D }))
+            {
+                throw new InvalidDataException("The selected file is not a PNG, JPEG or BMP image.");
+            }
+
             Directory.CreateDirectory(Path.GetDirectoryName(_logoPath));
             File.Copy(sourcePath, _logoPath, overwrite: true);
         }

@@ -48,15 +48,23 @@ namespace ForceView.Tests
         public void CustomLogoSurvivesARestartUntilTheDefaultIsRestored()
         {
             string source = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(source, new byte[] { 1, 2, 3, 4 });
+            byte[] bitmap = { 0x42, 0x4D, 1, 2 };
+            File.WriteAllBytes(source, bitmap);
 
             new ReportBrandingService().SetCustomLogo(source);
             File.Delete(source);
 
             var restarted = new ReportBrandingService();
             Assert.True(restarted.HasCustomLogo);
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, restarted.GetCustomLogoBytes());
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(restarted.CustomLogoPath));
+            Assert.Equal(bitmap, restarted.GetCustomLogoBytes());
+            Assert.Equal(bitmap, File.ReadAllBytes(restarted.CustomLogoPath));
+
+            // A file that is not a PNG, JPEG or BMP image is refused and the logo in use stays.
+            File.WriteAllText(source, "not an image");
+            var refused = Assert.Throws<InvalidDataException>(() => restarted.SetCustomLogo(source));
+            Assert.Equal("The selected file is not a PNG, JPEG or BMP image.", refused.Message);
+            Assert.Equal(bitmap, restarted.GetCustomLogoBytes());
+            File.Delete(source);
 
             restarted.RestoreDefault();
 

@@ -110,7 +110,7 @@ namespace ForceView.Tests
         public void CustomLogoReplacesTheThreeTemplateImages()
         {
             string logo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(logo, SignatureImageRenderer.Png.Reverse().ToArray());
+            File.WriteAllBytes(logo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 });
             AppServices.ReportBranding.SetCustomLogo(logo);
 
             try
