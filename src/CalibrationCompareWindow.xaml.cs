@@ -520,7 +520,9 @@ namespace ForceView {
                 await CaptureFirstHitSignatureAsync();
             }
 
+            string status = StatusText.Text;
             UpdateButtonStates();
+            StatusText.Text = status;
 
             Draft.LinearityApproved = false;
         }
@@ -575,7 +577,7 @@ namespace ForceView {
         /// Captures the monitor's signature after hit 1. It skips, with a status message, when the
         /// monitor is manual, not connected, not using the Rv1 or Rv2 protocol, or already holds
         /// signature data. While it runs, _signatureCaptureInProgress stops re-entry, and
-        /// UpdateButtonStates keeps Record, Undo and Redo disabled.
+        /// UpdateButtonStates keeps Record, Clear, Undo and Redo disabled.
         /// </summary>
         private async Task CaptureFirstHitSignatureAsync() {
 
@@ -630,10 +632,12 @@ namespace ForceView {
                     MessageBoxImage.Warning);
             }
             finally {
-                // Runs on success and on failure, so the record, undo and redo buttons are always
-                // re-evaluated once capture ends.
+                // Runs on success and on failure, so the record, clear, undo and redo buttons are
+                // always re-evaluated once capture ends. The capture outcome stays on screen.
                 _signatureCaptureInProgress = false;
+                string status = StatusText.Text;
                 UpdateButtonStates();
+                StatusText.Text = status;
             }
         }
 
@@ -730,7 +734,7 @@ namespace ForceView {
                 out _);
 
             RecordHitButton.IsEnabled = monitorValid && loadCellsValid && !_signatureCaptureInProgress;
-            ClearButton.IsEnabled = _hits.Count > 0;
+            ClearButton.IsEnabled = _hits.Count > 0 && !_signatureCaptureInProgress;
             UndoLastButton.IsEnabled = _hits.Count > 0 && !_signatureCaptureInProgress;
             RedoHitButton.IsEnabled =
                 HitsGrid.SelectedItem != null &&
@@ -869,7 +873,9 @@ namespace ForceView {
                     MessageBoxImage.Warning);
             } finally {
                 ReconnectAutoCellsButton.IsEnabled = true;
+                string status = StatusText.Text;
                 UpdateButtonStates();
+                StatusText.Text = status;
             }
         }
 

@@ -176,8 +176,8 @@ namespace ForceView
                     AppServices.ClearCurrentCalibration();
                 }
 
-                StatusText.Text = "Deleted \"" + selectedSession.SessionName + "\".";
                 RefreshStatus();
+                StatusText.Text = "Deleted \"" + selectedSession.SessionName + "\".";
             }
             catch (Exception ex)
             {

@@ -59,8 +59,12 @@ namespace ForceView
         {
             var draft = Draft;
 
+            // Without a calibration there is nothing to complete, so the button cannot stay on.
             if (draft == null)
+            {
+                CompleteButton.IsEnabled = false;
                 return;
+            }
 
             // A null hit list counts as zero hits.
             int hitCount = draft.HitRecords?.Count ?? 0;

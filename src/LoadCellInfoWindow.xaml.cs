@@ -109,12 +109,15 @@ namespace ForceView
                         MessageBox.Show(this, $"Enter a valid capacity for load cell {i + 1}.", "Load Cell Info", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         _capacityFields[i].Focus();
                         _capacityFields[i].SelectAll();
-                        // Cells before i have already been written to Info at this point. Later
-                        // cells, the setup fields and Completed are not.
+                        // Every row is checked before any is written, so nothing reaches Info.
                         return;
                     }
                 }
+            }
 
+            for (int i = 0; i < 4; i++)
+            {
+                var capText = _capacityFields[i].Text.Trim();
                 Info.Cells[i].Type = _typeFields[i].Text.Trim();
                 Info.Cells[i].CapacityTons = capText;
                 Info.Cells[i].SerialNumber = _serialFields[i].Text.Trim();

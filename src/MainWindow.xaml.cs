@@ -333,15 +333,15 @@ namespace ForceView
 
             _shutdownStarted = true;
 
-            await AppServices.TonnageMonitorService.DisconnectAsync();
-
             try
             {
+                await AppServices.TonnageMonitorService.DisconnectAsync();
+
                 StatusText.Text = "Disconnecting Bluetooth devices...";
                 // Blocks input while the disconnects run.
                 IsEnabled = false;
 
-                // A failing BLE disconnect still lets the window close.
+                // A failing disconnect still lets the window close.
                 await AppServices.BleOrchestrator.DisconnectAllAsync();
             }
             catch

@@ -423,16 +423,17 @@ namespace ForceView
             CalibrationCompareWindow window = new CalibrationCompareWindow();
             window.Owner = this;
 
-            // Only a true DialogResult updates the status text. The indicators are refreshed
-            // either way, because the compare window may have changed the draft.
+            // Only a true DialogResult updates the status text, after the refresh so it stays on
+            // screen. The indicators are refreshed either way, because the compare window may
+            // have changed the draft.
             bool? result = window.ShowDialog();
+
+            this.RefreshCompletionIndicators();
 
             if (result == true)
             {
                 StatusText.Text = "Calibration readings recorded.";
             }
-
-            this.RefreshCompletionIndicators();
         }
 
         private void SaveForLaterButton_Click(object sender, RoutedEventArgs e)

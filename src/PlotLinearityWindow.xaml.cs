@@ -136,10 +136,9 @@ namespace ForceView
                 return;
             }
 
-            // Counts the draft's raw list, including any null entries, not the filtered list shown
-            // in the grid.
+            // Null entries are not counted, matching the filtered list shown in the grid.
             if (this.Draft.HitRecords == null ||
-                this.Draft.HitRecords.Count < 2)
+                this.Draft.HitRecords.Count(hit => hit != null) < 2)
             {
                 MessageBox.Show(
                     this,

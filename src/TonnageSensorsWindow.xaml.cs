@@ -62,6 +62,10 @@ namespace ForceView
             EnsureDraftModel();
             LoadDraftIntoRows();
 
+            // Set before auto-fill, so an auto-fill outcome replaces it and stays on screen.
+            StatusText.Text =
+                "Starting Tonnage is the monitor reading before calibration. Deviation is calculated against Hit 1.";
+
             // Auto-fill only runs before the first save. After that, the saved values stand as
             // entered.
             if (!Draft.TonnageSensorsInfo.Completed)
@@ -72,9 +76,6 @@ namespace ForceView
             // Row values are set before their PropertyChanged handlers are attached, so no
             // deviation has been computed yet.
             RecalculateAllDeviations();
-
-            StatusText.Text =
-                "Starting Tonnage is the monitor reading before calibration. Deviation is calculated against Hit 1.";
         }
 
         /// <summary>

@@ -781,8 +781,9 @@ namespace ForceView.Bluetooth
         }
 
         /// <summary>
-        /// Ignored during release and after Dispose. A status change back to Connected restores the
-        /// state but does not re-read Config.
+        /// Ignored during release and after Dispose. A status change back to Connected restores a
+        /// lost link but does not re-read Config; while connecting, ConnectAsync sets Connected
+        /// once Config is read.
         /// </summary>
         private void Device_ConnectionStatusChanged(BluetoothLEDevice sender, object args)
         {
@@ -793,7 +794,10 @@ namespace ForceView.Bluetooth
 
             if (sender.ConnectionStatus == BluetoothConnectionStatus.Connected)
             {
-                SetState(BleConnectionState.Connected);
+                if (State == BleConnectionState.ConnectionLost)
+                {
+                    SetState(BleConnectionState.Connected);
+                }
             }
             else
             {
@@ -1024,8 +1028,9 @@ namespace ForceView.Bluetooth
                 return;
             }
 
-            // Marking disposed first makes later calls throw ObjectDisposedException, except
-            // DisconnectAsync, which returns.
+            // The open device is released first. Marking disposed then makes later calls throw
+            // ObjectDisposedException, except DisconnectAsync, which returns.
+            _ = ReleaseDeviceAsync(notifyDisconnected: true);
             _disposed = true;
             _configOperationLock.Dispose();
         }

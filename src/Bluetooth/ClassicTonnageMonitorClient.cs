@@ -69,8 +69,8 @@ namespace ForceView.Bluetooth
                 throw new ArgumentException("A Bluetooth service ID is required.", nameof(deviceId));
             }
 
-            // Reconnecting first tears down the old connection, which cancels any fixed-length or
-            // delimited request still waiting.
+            // Reconnecting first tears down the old connection, which cancels any request still
+            // waiting.
             if (State != ClassicConnectionState.Disconnected)
             {
                 await DisconnectAsync();
@@ -182,6 +182,10 @@ namespace ForceView.Bluetooth
 
         private async Task ReadLoopAsync()
         {
+            // A loop left over from an earlier connection sees another reader and leaves the
+            // current connection alone.
+            DataReader reader = _reader;
+
             try
             {
                 while (_readLoopRunning && _reader != null)
@@ -192,7 +196,7 @@ namespace ForceView.Bluetooth
                     uint available = await _reader.LoadAsync(1024);
                     // Zero bytes means the peer closed the stream. The finally block then treats
                     // the close as an unexpected loss.
-                    if (!_readLoopRunning || available == 0)
+                    if (!_readLoopRunning || available == 0 || !ReferenceEquals(_reader, reader))
                     {
                         break;
                     }
@@ -213,7 +217,7 @@ namespace ForceView.Bluetooth
             }
             catch (Exception readEx)
             {
-                if (!_disconnecting && _readLoopRunning)
+                if (!_disconnecting && _readLoopRunning && ReferenceEquals(_reader, reader))
                 {
                     RaiseError("The Bluetooth receive connection was lost.", readEx);
                 }
@@ -223,8 +227,12 @@ namespace ForceView.Bluetooth
                 // This is read before _readLoopRunning is cleared. A loop that ends while still
                 // flagged as running, and not during DisconnectAsync, counts as a lost link, and
                 // only then does the loop tear down and report it.
-                bool unexpectedLoss = !_disconnecting && _readLoopRunning;
-                _readLoopRunning = false;
+                bool currentLoop = ReferenceEquals(_reader, reader);
+                bool unexpectedLoss = currentLoop && !_disconnecting && _readLoopRunning;
+                if (currentLoop)
+                {
+                    _readLoopRunning = false;
+                }
                 if (unexpectedLoss)
                 {
                     await ReleaseResourcesAsync();
@@ -408,8 +416,8 @@ namespace ForceView.Bluetooth
             }
 
             // A six-byte window slides one byte at a time, so leading bytes are skipped. For 10
-            // buffered bytes, offsets 0 through 4 are tried. Byte 0 is not checked because it
-            // carries the address that DetectRv2Async reads.
+            // buffered bytes, offsets 0 through 4 are tried. Byte 0 carries the address that
+            // DetectRv2Async reads; the probe's broadcast address 0xFF marks its echo, not a reply.
             for (int offset = 0; offset <= received.Count - 6; offset++)
             {
                 byte[] candidate =
@@ -423,8 +431,8 @@ namespace ForceView.Bluetooth
                 };
 
                 // A discovery reply has CMD=0x41, STA=0x01, LEN=0x00 and a valid CRC.
-                if (candidate[1] == 0x41 && candidate[2] == 0x01 && candidate[3] == 0x00 &&
-                    Rv2Crc16.IsValid(candidate))
+                if (candidate[0] != 0xFF && candidate[1] == 0x41 && candidate[2] == 0x01 &&
+                    candidate[3] == 0x00 && Rv2Crc16.IsValid(candidate))
                 {
                     return candidate;
                 }
@@ -845,6 +853,10 @@ namespace ForceView.Bluetooth
                 }
                 _pendingDelimitedReply = null;
                 _pendingReplyDelimiter = 0;
+
+                _pendingMatchingReply?.TrySetCanceled();
+                _pendingMatchingReply = null;
+                _pendingReplyMatcher = null;
             }
 
             // Detection state belongs to a single connection.
@@ -926,6 +938,9 @@ namespace ForceView.Bluetooth
 
         public void Dispose()
         {
+            // An open connection is released first. ReleaseResourcesAsync finishes synchronously,
+            // so the wait cannot block, and DisconnectAsync returns at once after Dispose.
+            DisconnectAsync().GetAwaiter().GetResult();
             _disposed = true;
         }
     }

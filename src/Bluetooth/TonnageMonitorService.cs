@@ -121,38 +121,49 @@ namespace ForceView.Bluetooth
             LastReading = null;
             LastSignature = null;
 
-            RaiseStatus("Checking for an RV2 monitor...");
+            // StopPolling does not wait for a read already in flight, so detection waits on the
+            // gate like every other request.
+            await _requestGate.WaitAsync();
 
-            var rv2 = new Rv2TonnageMonitorProtocol(_client);
-
-            // Only a timeout moves on to the RV1 search. Any other RV2 failure propagates with no
-            // protocol set.
             try
             {
-                await rv2.DetectAsync();
-                _protocol = rv2;
-                RaiseStatus("RV2 monitor detected.");
-                return;
+                RaiseStatus("Checking for an RV2 monitor...");
+
+                var rv2 = new Rv2TonnageMonitorProtocol(_client);
+
+                // Only a timeout moves on to the RV1 search. Any other RV2 failure propagates with no
+                // protocol set.
+                try
+                {
+                    await rv2.DetectAsync();
+                    _protocol = rv2;
+                    RaiseStatus("RV2 monitor detected.");
+                    return;
+                }
+                catch (System.TimeoutException)
+                {
+                    // The RV2 command produced no valid reply. Treat this strictly as an
+                    // RV2 detection timeout and continue with the RV1 search.
+                }
+
+                // The RV2 path returns before this point, leaving the interval unchanged. If RV1
+                // detection throws, the interval stays at 400 and no protocol is set.
+                PollIntervalMilliseconds = 400;
+                RaiseStatus("RV2 not detected. Searching for an RV1 monitor...");
+
+                var rv1 = new Rv1TonnageMonitorProtocol(_client);
+
+                await rv1.DetectAsync();
+                _protocol = rv1;
+                PollIntervalMilliseconds = 1000;
+
+                // Relies on RV1 detection having set MonitorAddress; Value throws if it has not.
+                RaiseStatus("RV1 monitor detected at address " + rv1.MonitorAddress.Value + ".");
             }
-            catch (System.TimeoutException)
+            finally
             {
-                // The RV2 command produced no valid reply. Treat this strictly as an
-                // RV2 detection timeout and continue with the RV1 search.
+                _requestGate.Release();
             }
-
-            // The RV2 path returns before this point, leaving the interval unchanged. If RV1
-            // detection throws, the interval stays at 400 and no protocol is set.
-            PollIntervalMilliseconds = 400;
-            RaiseStatus("RV2 not detected. Searching for an RV1 monitor...");
-
-            var rv1 = new Rv1TonnageMonitorProtocol(_client);
-
-            await rv1.DetectAsync();
-            _protocol = rv1;
-            PollIntervalMilliseconds = 1000;
-
-            // Relies on RV1 detection having set MonitorAddress; Value throws if it has not.
-            RaiseStatus("RV1 monitor detected at address " + rv1.MonitorAddress.Value + ".");
         }
 
         /// <summary>

@@ -101,7 +101,10 @@ namespace ForceView.Controls
             double minimumX = _xValues[0];
             double maximumX = _xValues[0];
 
-            for (int index = 1; index < count; index++)
+            // The X range also spans the reference curve, which may run past the signature.
+            int rangeCount = Math.Max(count, Math.Min(_xValues.Length, _ccmValues?.Length ?? 0));
+
+            for (int index = 1; index < rangeCount; index++)
             {
                 minimumX = Math.Min(minimumX, _xValues[index]);
                 maximumX = Math.Max(maximumX, _xValues[index]);

@@ -52,17 +52,18 @@ namespace ForceView.Services
                 sessionId);
 
             // The old file is located and read for its CreatedAt before DeleteOldSessionFiles
-            // runs, because a rename gives filePath a new name and the old file is deleted in the
-            // next step.
+            // runs, because a rename gives filePath a new name and the old file is deleted after
+            // the write.
             string oldFilePath = FindSessionFilePath(sessionFolder);
             CalibrationSessionFile file = CreateSessionFile(draft, sessionId, sessionName, oldFilePath);
 
-            // Old files are removed before the new one is written. Every other "*.json" in the
-            // folder goes, including a file under a previous name and session.json. A file that
-            // cannot be deleted stays, but FindSessionFilePath picks the newest by write time, so
-            // the file written next still wins.
-            DeleteOldSessionFiles(sessionFolder, filePath);
+            // Old files are removed only after the new one is written, so a failed write leaves
+            // the previous file in place. Every other "*.json" in the folder goes, including a
+            // file under a previous name and session.json. A file that cannot be deleted stays,
+            // but FindSessionFilePath picks the newest by write time, so the file just written
+            // still wins.
             WriteSessionFile(filePath, file);
+            DeleteOldSessionFiles(sessionFolder, filePath);
             return CreateSessionInfo(file);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using ForceView.Bluetooth;
@@ -51,6 +52,18 @@ namespace ForceView.Tests
             packet[4] ^= 0x01;
             Assert.False(Rv2Crc16.IsValid(packet));
             Assert.False(Rv2Crc16.IsValid(new byte[] { 0xFF, 0xFF }));
+        }
+
+        [Fact]
+        public void Rv2DiscoverySkipsTheEchoedProbe()
+        {
+            MethodInfo matcher = typeof(ClassicTonnageMonitorClient)
+                .GetMethod("FindRv2DiscoveryReply", BindingFlags.NonPublic | BindingFlags.Static);
+            byte[] probe = Rv2Crc16.Append(new byte[] { 0xFF, 0x41, 0x01, 0x00 });
+            byte[] reply = Rv2Crc16.Append(new byte[] { 0x05, 0x41, 0x01, 0x00 });
+
+            Assert.Null(matcher.Invoke(null, new object[] { probe.ToList() }));
+            Assert.Equal(reply, (byte[])matcher.Invoke(null, new object[] { probe.Concat(reply).ToList() }));
         }
 
         [Fact]

@@ -62,7 +62,14 @@ namespace ForceView.Tests
             Assert.Equal(first.SessionId, renamed.SessionId);
             Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), renamed.CreatedAt);
             string folder = Path.Combine(TestEnvironment.DataFolder, "CalibrationSessions", first.SessionId);
-            Assert.StartsWith("Second__", Path.GetFileName(Directory.GetFiles(folder).Single()));
+            string secondFile = Directory.GetFiles(folder).Single();
+            Assert.StartsWith("Second__", Path.GetFileName(secondFile));
+
+            // A rename whose write fails keeps the file saved before it.
+            Directory.CreateDirectory(secondFile.Replace("Second__", "Third__") + ".tmp");
+            Assert.Throws<UnauthorizedAccessException>(() => manager.Save(draft, first.SessionId, "Third"));
+            manager.Load(first.SessionId, out CalibrationSessionInfo kept);
+            Assert.Equal("Second", kept.SessionName);
             manager.Delete(first.SessionId);
         }
 
