@@ -28,10 +28,10 @@ namespace ForceView
             if (AppServices.CurrentCalibration == null)
             {
                 AppServices.BeginNewCalibration();
-                startedNewSession = true; // true
+                startedNewSession = true;
             }
 
-            if (startedNewSession == true)
+            if (startedNewSession)
             {
                 this.ApplyInitialReadingSourceDefaults();
             }
@@ -77,13 +77,13 @@ namespace ForceView
             // manual entry is the starting default.
             calibration.TonnageMonitorReadingSource =
                 this.IsConnectedMonitorReady()
-                    ? CalibrationReadingSource.ConnectedDevice  // ConnectedDevice
-                    : CalibrationReadingSource.ManualEntry; // ManualEntry
+                    ? CalibrationReadingSource.ConnectedDevice
+                    : CalibrationReadingSource.ManualEntry;
 
             calibration.LoadCellReadingSource =
                 this.AreAutoCellsReady()
-                    ? CalibrationReadingSource.ConnectedDevice  // ConnectedDevice
-                    : CalibrationReadingSource.ManualEntry; // ManualEntry
+                    ? CalibrationReadingSource.ConnectedDevice
+                    : CalibrationReadingSource.ManualEntry;
         }
 
         private void LoadReadingSourceSelections()
@@ -98,19 +98,19 @@ namespace ForceView
 
             // The finally block clears the flag even if setting a button throws, so later user
             // clicks are not ignored.
-            _loadingSourceSelections = true; // true
+            _loadingSourceSelections = true;
 
             try
             {
-                ConnectedMonitorRadioButton.IsChecked = calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ConnectedDevice; // ConnectedDevice
-                ManualMonitorRadioButton.IsChecked = calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ManualEntry; // ManualEntry
+                ConnectedMonitorRadioButton.IsChecked = calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ConnectedDevice;
+                ManualMonitorRadioButton.IsChecked = calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ManualEntry;
 
-                ConnectedLoadCellsRadioButton.IsChecked = calibration.LoadCellReadingSource == CalibrationReadingSource.ConnectedDevice; // ConnectedDevice
-                ManualLoadCellsRadioButton.IsChecked = calibration.LoadCellReadingSource == CalibrationReadingSource.ManualEntry; // ManualEntry
+                ConnectedLoadCellsRadioButton.IsChecked = calibration.LoadCellReadingSource == CalibrationReadingSource.ConnectedDevice;
+                ManualLoadCellsRadioButton.IsChecked = calibration.LoadCellReadingSource == CalibrationReadingSource.ManualEntry;
             }
             finally
             {
-                _loadingSourceSelections = false; // false
+                _loadingSourceSelections = false;
             }
         }
 
@@ -118,7 +118,7 @@ namespace ForceView
             object sender,
             RoutedEventArgs e)
         {
-            if (_loadingSourceSelections == true)
+            if (_loadingSourceSelections)
             {
                 return;
             }
@@ -135,13 +135,13 @@ namespace ForceView
             // current button states rather than from the sender.
             calibration.TonnageMonitorReadingSource =
                 ConnectedMonitorRadioButton.IsChecked == true
-                    ? CalibrationReadingSource.ConnectedDevice  // ConnectedDevice
-                    : CalibrationReadingSource.ManualEntry; // ManualEntry
+                    ? CalibrationReadingSource.ConnectedDevice
+                    : CalibrationReadingSource.ManualEntry;
 
             calibration.LoadCellReadingSource =
                 ConnectedLoadCellsRadioButton.IsChecked == true
-                    ? CalibrationReadingSource.ConnectedDevice  // ConnectedDevice
-                    : CalibrationReadingSource.ManualEntry; // ManualEntry
+                    ? CalibrationReadingSource.ConnectedDevice
+                    : CalibrationReadingSource.ManualEntry;
 
             this.RefreshCompletionIndicators();
         }
@@ -199,52 +199,52 @@ namespace ForceView
             bool loadCellsComplete =
                 calibration != null &&
                 calibration.LoadCellInfo != null &&
-                calibration.LoadCellInfo.Completed == true &&
+                calibration.LoadCellInfo.Completed &&
                 calibration.LoadCellInfo.Cells != null &&
                 calibration.LoadCellInfo.Cells.Length == 4;
 
             this.CustomerPressInfoButton.Content =
-                customerComplete == true
+                customerComplete
                     ? "Customer / Press Info  ✓"
                     : "Customer / Press Info";
 
             this.TonnageMonitorButton.Content =
-                monitorComplete == true
+                monitorComplete
                     ? "Tonnage Monitor  ✓"
                     : "Tonnage Monitor";
 
             this.LoadCellInfoButton.Content =
-                loadCellsComplete == true
+                loadCellsComplete
                     ? "Load Cell Info  ✓"
                     : "Load Cell Info";
 
             bool monitorSourceReady =
-                this.IsTonnageMonitorSourceReady() == true; // true
+                this.IsTonnageMonitorSourceReady();
 
             bool loadCellSourceReady =
-                this.IsLoadCellSourceReady() == true; // true
+                this.IsLoadCellSourceReady();
 
             this.UpdateReadingSourceStatus();
 
             this.StartCalibrationButton.IsEnabled =
-                monitorSourceReady == true && // true
-                loadCellSourceReady == true; // true
+                monitorSourceReady &&
+                loadCellSourceReady;
 
             // Messages are ranked by priority: monitor source, then load cell source, then missing
             // info.
-            if (monitorSourceReady == false) // false
+            if (!monitorSourceReady)
             {
                 this.StatusText.Text =
                     "Connect a tonnage monitor or choose manual monitor entry.";
             }
-            else if (loadCellSourceReady == false) // false
+            else if (!loadCellSourceReady)
             {
                 this.StatusText.Text =
                     "Connect and assign the AutoCells or choose manual load cell entry.";
             }
-            else if (customerComplete == false ||
-                     monitorComplete == false ||
-                     loadCellsComplete == false)
+            else if (!customerComplete ||
+                     !monitorComplete ||
+                     !loadCellsComplete)
             {
                 this.StatusText.Text =
                     "Ready to record hits. Equipment and customer information can be completed afterward.";
@@ -263,16 +263,16 @@ namespace ForceView
 
             if (calibration == null)
             {
-                return false; // false
+                return false;
             }
 
             // Manual entry needs no device, so it is always ready.
-            if (calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ManualEntry) // ManualEntry
+            if (calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ManualEntry)
             {
-                return true; // true
+                return true;
             }
 
-            return this.IsConnectedMonitorReady() == true; // true
+            return this.IsConnectedMonitorReady();
         }
 
         private bool IsConnectedMonitorReady()
@@ -282,8 +282,8 @@ namespace ForceView
             // All three must hold: connected, protocol identified, and at least one reading
             // received.
             return
-                monitor.IsConnected == true && // true
-                monitor.ProtocolType != TonnageMonitorProtocolType.Unknown && // Unknown
+                monitor.IsConnected &&
+                monitor.ProtocolType != TonnageMonitorProtocolType.Unknown &&
                 monitor.LastReading != null;
         }
 
@@ -294,15 +294,15 @@ namespace ForceView
 
             if (calibration == null)
             {
-                return false; // false
+                return false;
             }
 
-            if (calibration.LoadCellReadingSource == CalibrationReadingSource.ManualEntry) // ManualEntry
+            if (calibration.LoadCellReadingSource == CalibrationReadingSource.ManualEntry)
             {
-                return true; // true
+                return true;
             }
 
-            return this.AreAutoCellsReady() == true; // true
+            return this.AreAutoCellsReady();
         }
 
         private bool AreAutoCellsReady()
@@ -314,7 +314,7 @@ namespace ForceView
             // report ready.
             if (connectedCount == 0)
             {
-                return false; // false
+                return false;
             }
 
             // Ready only when the count of connected cells with a corner other than Unassigned equals
@@ -339,12 +339,12 @@ namespace ForceView
                 return;
             }
 
-            if (calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ManualEntry) // ManualEntry
+            if (calibration.TonnageMonitorReadingSource == CalibrationReadingSource.ManualEntry)
             {
                 this.MonitorSourceStatusText.Text =
                     "Tonnage monitor values will be entered on the calibration screen.";
             }
-            else if (this.IsConnectedMonitorReady() == true) // true
+            else if (this.IsConnectedMonitorReady())
             {
                 TonnageMonitorService monitor =
                     AppServices.TonnageMonitorService;
@@ -360,12 +360,12 @@ namespace ForceView
                     "No connected monitor with a current reading is available.";
             }
 
-            if (calibration.LoadCellReadingSource == CalibrationReadingSource.ManualEntry) // ManualEntry
+            if (calibration.LoadCellReadingSource == CalibrationReadingSource.ManualEntry)
             {
                 this.LoadCellSourceStatusText.Text =
                     "Load cell values will be entered on the calibration screen.";
             }
-            else if (this.AreAutoCellsReady() == true) // true
+            else if (this.AreAutoCellsReady())
             {
                 // When AreAutoCellsReady is true, the connected count equals the number of
                 // assigned connected cells.
@@ -399,12 +399,12 @@ namespace ForceView
             // Any protocol other than RV1 or RV2 is shown as unknown.
             var protocolText = "unknown protocol";
 
-            if (monitor.ProtocolType == TonnageMonitorProtocolType.Rv2) // RV2
+            if (monitor.ProtocolType == TonnageMonitorProtocolType.Rv2)
             {
                 protocolText = "RV2";
             }
             else if (
-                        monitor.ProtocolType == TonnageMonitorProtocolType.Rv1) // RV1
+                        monitor.ProtocolType == TonnageMonitorProtocolType.Rv1)
             {
                 protocolText = "RV1";
             }
@@ -457,10 +457,10 @@ namespace ForceView
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                return false; // false
+                return false;
             }
 
-            if (HasAnyCalibrationData(calibration) == false) // false
+            if (!HasAnyCalibrationData(calibration))
             {
                 MessageBox.Show(
                     this,
@@ -469,7 +469,7 @@ namespace ForceView
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                return false; // false
+                return false;
             }
 
             // Blank for a draft that was never saved. This id is passed to Save along with the
@@ -491,9 +491,9 @@ namespace ForceView
 
                 bool? result = dialog.ShowDialog();
 
-                if (result != true) // true
+                if (result != true)
                 {
-                    return false; // false
+                    return false;
                 }
 
                 sessionName = dialog.SessionName;
@@ -520,7 +520,7 @@ namespace ForceView
 
                 this.UpdateSaveButtonCaption();
 
-                return true; // true
+                return true;
             }
             catch (Exception exception)
             {
@@ -532,7 +532,7 @@ namespace ForceView
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
-                return false; // false
+                return false;
             }
         }
 
@@ -546,7 +546,7 @@ namespace ForceView
         {
             if (draft == null)
             {
-                return false; // false
+                return false;
             }
 
             CustomerPressInfo customer = draft.CustomerPressInfo;
@@ -573,7 +573,7 @@ namespace ForceView
                 if (values.Any(value =>
                     !string.IsNullOrWhiteSpace(value)))
                 {
-                    return true; // true
+                    return true;
                 }
             }
 
@@ -594,7 +594,7 @@ namespace ForceView
                 if (values.Any(value =>
                     !string.IsNullOrWhiteSpace(value)))
                 {
-                    return true; // true
+                    return true;
                 }
             }
 
@@ -603,7 +603,7 @@ namespace ForceView
             if (loadCells != null)
             {
                 if (loadCells.PlacementMask != 0 ||
-                    loadCells.Completed == true ||
+                    loadCells.Completed ||
                     !string.IsNullOrWhiteSpace(loadCells.MonitorLocation) ||
                     !string.IsNullOrWhiteSpace(loadCells.OpeningSdau) ||
                     !string.IsNullOrWhiteSpace(loadCells.ShutHeightAdjustment) ||
@@ -611,7 +611,7 @@ namespace ForceView
                     !string.IsNullOrWhiteSpace(loadCells.XDimensionTypical) ||
                     !string.IsNullOrWhiteSpace(loadCells.YDimensionTypical))
                 {
-                    return true; // true
+                    return true;
                 }
 
                 if (loadCells.Cells != null)
@@ -623,7 +623,7 @@ namespace ForceView
                              !string.IsNullOrWhiteSpace(cell.CapacityTons) ||
                              !string.IsNullOrWhiteSpace(cell.SerialNumber)))
                         {
-                            return true; // true
+                            return true;
                         }
                     }
                 }

@@ -69,7 +69,7 @@ namespace ForceView
         {
             bool approved =
                 this.Draft != null &&
-                this.Draft.LinearityApproved == true;
+                this.Draft.LinearityApproved;
 
             this.ApproveLinearityButton.Content =
                 approved
@@ -79,7 +79,7 @@ namespace ForceView
             // Once approved, the button stays disabled. This window offers no way to withdraw
             // approval.
             this.ApproveLinearityButton.IsEnabled =
-                approved == false;
+                !approved;
         }
 
         private string CreateSubtitle()
