@@ -436,12 +436,12 @@ namespace ForceView.Bluetooth
                 0,
                 MidpointRounding.AwayFromZero);
 
-            await WriteDemoCommandAsync(command: 0x01, value: encodedValue);
+            await WriteDemoCommandAsync(command: BleConstants.DemoCommandPercentX100, value: encodedValue);
         }
         public async Task ClearSimulationAsync()
         {
-            // Command 0x00 with value 0 ends the simulated load.
-            await WriteDemoCommandAsync(0x00, 0);
+            // The clear command with value 0 ends the simulated load.
+            await WriteDemoCommandAsync(BleConstants.DemoCommandClear, 0);
         }
 
         private async Task WriteDemoCommandAsync(byte command, ushort value)
