@@ -370,7 +370,7 @@ namespace ForceView
             window.ShowDialog();
         }
 
-        private void ClassicBluetoothTestButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void ClassicBluetoothTestButton_Click(object sender, RoutedEventArgs e)
         {
             var window = new ClassicBluetoothTestWindow();
             window.Owner = this;

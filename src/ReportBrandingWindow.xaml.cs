@@ -38,7 +38,7 @@ namespace ForceView
                 // Pack URI for the logo embedded in the ForceView assembly. It needs no file on
                 // disk.
                 this.LogoPreview.Source =
-                    new System.Windows.Media.Imaging.BitmapImage(
+                    new BitmapImage(
                         new Uri(
                             "pack://application:,,,/ForceView;component/Resources/AlnolorLogo.png",
                             UriKind.Absolute));

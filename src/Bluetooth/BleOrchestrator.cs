@@ -66,7 +66,7 @@ namespace ForceView.Bluetooth
         /// <summary>
         /// Copied to an array so callers never enumerate the live dictionary.
         /// </summary>
-        public System.Collections.Generic.IEnumerable<ulong> ConnectedAddresses =>
+        public IEnumerable<ulong> ConnectedAddresses =>
             _clients
                 .Where(pair => pair.Value.IsConnected)
                 .Select(pair => pair.Key)
@@ -87,7 +87,7 @@ namespace ForceView.Bluetooth
             return client;
         }
 
-        public async Task ConnectSelectedAsync(System.Collections.Generic.IEnumerable<AutoCellScanItem> selectedDevices)
+        public async Task ConnectSelectedAsync(IEnumerable<AutoCellScanItem> selectedDevices)
         {
             ThrowIfDisposed();
 
@@ -378,7 +378,7 @@ namespace ForceView.Bluetooth
         {
             ThrowIfDisposed();
 
-            System.Collections.Generic.List<ulong> addresses;
+            List<ulong> addresses;
             lock (_reconnectSync)
             {
                 // Selection and marking share one lock, so an automatic loop cannot start on these
@@ -494,7 +494,7 @@ namespace ForceView.Bluetooth
             return await client.WriteConfigAsync(requestedConfig);
         }
 
-        public async Task<System.Collections.Generic.IList<BleDemoCommandResult>> SendSimulationPercentageToAllAsync(decimal percentage)
+        public async Task<IList<BleDemoCommandResult>> SendSimulationPercentageToAllAsync(decimal percentage)
         {
             ThrowIfDisposed();
 
@@ -505,8 +505,8 @@ namespace ForceView.Bluetooth
             return await ExecuteDemoCommandForAllAsync(client => client.WriteSimulationPercentageAsync(percentage));
         }
 
-        public async Task<System.Collections.Generic.IList<BleDemoCommandResult>> SendSimulationPercentagesToAllAsync(
-            System.Collections.Generic.IList<decimal> percentages)
+        public async Task<IList<BleDemoCommandResult>> SendSimulationPercentagesToAllAsync(
+            IList<decimal> percentages)
         {
             ThrowIfDisposed();
 
@@ -538,8 +538,8 @@ namespace ForceView.Bluetooth
                     "A simulation percentage was not supplied for every connected AutoCell.",
                     nameof(percentages));
 
-            System.Collections.Generic.List<BleDemoCommandResult> results =
-                new System.Collections.Generic.List<BleDemoCommandResult>();
+            List<BleDemoCommandResult> results =
+                new List<BleDemoCommandResult>();
 
             for (int index = 0; index < clients.Length; index++)
             {
@@ -571,14 +571,14 @@ namespace ForceView.Bluetooth
             return results;
         }
 
-        public async Task<System.Collections.Generic.IList<BleDemoCommandResult>> ClearSimulationOnAllAsync()
+        public async Task<IList<BleDemoCommandResult>> ClearSimulationOnAllAsync()
         {
             ThrowIfDisposed();
 
             return await ExecuteDemoCommandForAllAsync(client => client.ClearSimulationAsync());
         }
 
-        private async Task<System.Collections.Generic.IList<BleDemoCommandResult>> ExecuteDemoCommandForAllAsync(
+        private async Task<IList<BleDemoCommandResult>> ExecuteDemoCommandForAllAsync(
             Func<BlePeripheralClient, Task> command)
         {
             if (command == null)
@@ -589,7 +589,7 @@ namespace ForceView.Bluetooth
             if (clients.Length == 0)
                 throw new InvalidOperationException("No AutoCells are connected.");
 
-            System.Collections.Generic.List<BleDemoCommandResult> results = new System.Collections.Generic.List<BleDemoCommandResult>();
+            List<BleDemoCommandResult> results = new List<BleDemoCommandResult>();
 
             foreach (BlePeripheralClient client in clients)
             {

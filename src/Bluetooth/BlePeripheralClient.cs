@@ -518,7 +518,7 @@ namespace ForceView.Bluetooth
         /// match, the first is used.
         /// </summary>
         private async Task<GattCharacteristic> GetRequiredCharacteristicAsync(
-            System.Guid characteristicUuid,
+            Guid characteristicUuid,
             string description)
         {
             GattCharacteristicsResult result = await _forceService
@@ -541,7 +541,7 @@ namespace ForceView.Bluetooth
         /// Returns null on any discovery failure or absence. Callers treat null as "not supported".
         /// </summary>
         private async Task<GattCharacteristic> GetOptionalCharacteristicAsync(
-            System.Guid characteristicUuid)
+            Guid characteristicUuid)
         {
             GattCharacteristicsResult result = await _forceService
                 .GetCharacteristicsForUuidAsync(

@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
+using ForceView.Models;
+
 namespace ForceView.Bluetooth
 {
     /// <summary>
@@ -12,7 +18,7 @@ namespace ForceView.Bluetooth
         public Rv2TonnageMonitorProtocol(ClassicTonnageMonitorClient client)
         {
             if (client == null)
-                throw new System.ArgumentNullException("client");
+                throw new ArgumentNullException("client");
 
             _client = client;
         }
@@ -31,22 +37,22 @@ namespace ForceView.Bluetooth
             get { return _client.IsRv2 && _client.MonitorAddress.HasValue; }
         }
 
-        public async System.Threading.Tasks.Task DetectAsync()
+        public async Task DetectAsync()
         {
             await _client.DetectRv2Async(true);
         }
 
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageMonitorReading> ReadPeakAsync()
+        public async Task<TonnageMonitorReading> ReadPeakAsync()
         {
             var peak = await _client.ReadRv2PeakAsync();
 
-            var reading = new ForceView.Models.TonnageMonitorReading
+            var reading = new TonnageMonitorReading
             {
                 ChannelCount = peak.MaximumChannels,
                 DecimalPoint = peak.DecimalPoint,
                 RunMode = peak.RunMode,
                 CalibrationMode = peak.CalibrationMode,
-                Timestamp = System.DateTime.Now,
+                Timestamp = DateTime.Now,
                 Protocol = TonnageMonitorProtocolType.Rv2
             };
 
@@ -57,7 +63,7 @@ namespace ForceView.Bluetooth
 
             // DecimalPoint is clamped to 0..4, so the divisor is 1 to 10000. Example: raw capacity
             // 2500 with DecimalPoint 1 gives 250.0.
-            var divisor = System.Math.Pow(10, System.Math.Max(0, System.Math.Min(4, peak.DecimalPoint)));
+            var divisor = Math.Pow(10, Math.Max(0, Math.Min(4, peak.DecimalPoint)));
 
             for (var index = 0; index < reading.Capacities.Length; index++)
                 reading.Capacities[index] = peak.RawCapacities[index] / divisor;
@@ -65,10 +71,10 @@ namespace ForceView.Bluetooth
             return reading;
         }
 
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageSignatureInfo> ReadSignatureAsync()
+        public async Task<TonnageSignatureInfo> ReadSignatureAsync()
         {
             if (!IsDetected)
-                throw new System.InvalidOperationException("An RV2 monitor has not been detected.");
+                throw new InvalidOperationException("An RV2 monitor has not been detected.");
 
             // Capacities and the decimal point come from the cached peak when there is one, so the
             // signature is scaled with the last polled values. A fresh peak is read only when
@@ -83,19 +89,19 @@ namespace ForceView.Bluetooth
             return ParseSignatureReply(rawSignature, peak);
         }
 
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageMonitorPptInfo> ReadPptAsync()
+        public async Task<TonnageMonitorPptInfo> ReadPptAsync()
         {
             if (!IsDetected)
-                throw new System.InvalidOperationException("An RV2 monitor has not been detected.");
+                throw new InvalidOperationException("An RV2 monitor has not been detected.");
 
             var reply = await _client.ReadRv2PptAsync();
 
             // Channel words are read from bytes 16 through 23. Bytes past 23 are accepted but not
             // used here.
             if (reply == null || reply.Length < 36)
-                throw new System.InvalidOperationException("The RV2 PPT reply was incomplete.");
+                throw new InvalidOperationException("The RV2 PPT reply was incomplete.");
 
-            var info = new ForceView.Models.TonnageMonitorPptInfo();
+            var info = new TonnageMonitorPptInfo();
 
             // The arrays are indexed by channel number 1..4. CH1 is at bytes 16-17 and CH4 at
             // bytes 22-23. Values are tenths, so raw 1234 becomes 123.4.
@@ -108,15 +114,15 @@ namespace ForceView.Bluetooth
                 info.Channels[channel] = rawValue / 10.0;
             }
 
-            info.Timestamp = System.DateTime.Now;
+            info.Timestamp = DateTime.Now;
 
             return info;
         }
 
-        public async System.Threading.Tasks.Task WritePptAsync(double ch1, double ch2, double ch3, double ch4)
+        public async Task WritePptAsync(double ch1, double ch2, double ch3, double ch4)
         {
             if (!IsDetected || !_client.MonitorAddress.HasValue)
-                throw new System.InvalidOperationException("An RV2 monitor has not been detected.");
+                throw new InvalidOperationException("An RV2 monitor has not been detected.");
 
             var rawPpt = new[]
             {
@@ -145,15 +151,15 @@ namespace ForceView.Bluetooth
         private static ushort ConvertPptToRaw(double value, int channel)
         {
             if (double.IsNaN(value) || double.IsInfinity(value))
-                throw new System.ArgumentOutOfRangeException("value", "PPT for CH" + channel + " is not a finite number.");
+                throw new ArgumentOutOfRangeException("value", "PPT for CH" + channel + " is not a finite number.");
 
             if (value < 0 || value > 6553.5)
-                throw new System.ArgumentOutOfRangeException("value", "PPT for CH" + channel + " must be between 0.0 and 6553.5.");
+                throw new ArgumentOutOfRangeException("value", "PPT for CH" + channel + " must be between 0.0 and 6553.5.");
 
-            return (ushort)System.Math.Round(
+            return (ushort)Math.Round(
                 value * 10.0,
                 0,
-                System.MidpointRounding.AwayFromZero);
+                MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -163,7 +169,7 @@ namespace ForceView.Bluetooth
         private static byte[] BuildPptWriteCommand(byte address, ushort[] rawPpt)
         {
             if (rawPpt == null || rawPpt.Length != 4)
-                throw new System.ArgumentException("Exactly four PPT values are required.", "rawPpt");
+                throw new ArgumentException("Exactly four PPT values are required.", "rawPpt");
 
             // Byte-for-byte packet:
             // [addr] 42 01 01 02 61 12 04 01 01 00 00 02 FF CH1H CH1L CH2H CH2L CH3H CH3L CH4H CH4L CRCL CRCH
@@ -201,7 +207,7 @@ namespace ForceView.Bluetooth
         /// skipped. A match needs the address, 42 01 01, a length field of 8 and a valid CRC over
         /// the 8 bytes. Null means nothing matched in the bytes so far.
         /// </summary>
-        private static byte[] FindPptWriteReply(System.Collections.Generic.IList<byte> received, byte expectedAddress)
+        private static byte[] FindPptWriteReply(IList<byte> received, byte expectedAddress)
         {
             if (received == null || received.Count < 8)
                 return null;
@@ -240,26 +246,26 @@ namespace ForceView.Bluetooth
         private static void ValidatePptWriteReply(byte[] reply, byte expectedAddress)
         {
             if (reply == null || reply.Length != 8)
-                throw new System.InvalidOperationException("The RV2 PPT write acknowledgment was incomplete.");
+                throw new InvalidOperationException("The RV2 PPT write acknowledgment was incomplete.");
 
             if (reply[0] != expectedAddress
                 || reply[1] != 0x42
                 || reply[2] != 0x01
                 || reply[3] != 0x01)
             {
-                throw new System.InvalidOperationException("The RV2 PPT write acknowledgment contained an unexpected command header.");
+                throw new InvalidOperationException("The RV2 PPT write acknowledgment contained an unexpected command header.");
             }
 
             var reportedDataLength = (reply[4] << 8) | reply[5];
 
             if (reportedDataLength != 8)
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "The RV2 monitor reported writing " + reportedDataLength + " PPT data bytes instead of 8.");
             }
 
             if (!Rv2Crc16.IsValid(reply))
-                throw new System.InvalidOperationException("The RV2 PPT write acknowledgment failed CRC validation.");
+                throw new InvalidOperationException("The RV2 PPT write acknowledgment failed CRC validation.");
         }
 
         /// <summary>
@@ -267,10 +273,10 @@ namespace ForceView.Bluetooth
         /// and five zero words are sent. Clearing therefore works without a peak reading or valid
         /// capacities.
         /// </summary>
-        public async System.Threading.Tasks.Task WriteSimulatedPeaksAsync(double ch0, double ch1, double ch2, double ch3, double ch4)
+        public async Task WriteSimulatedPeaksAsync(double ch0, double ch1, double ch2, double ch3, double ch4)
         {
             if (!IsDetected || !_client.MonitorAddress.HasValue)
-                throw new System.InvalidOperationException("An RV2 monitor has not been detected.");
+                throw new InvalidOperationException("An RV2 monitor has not been detected.");
 
             var displayedValues = new[] { ch0, ch1, ch2, ch3, ch4 };
             // Stays true only if every value is exactly zero. All five values are validated before
@@ -282,10 +288,10 @@ namespace ForceView.Bluetooth
                 var displayedValue = displayedValues[index];
 
                 if (double.IsNaN(displayedValue) || double.IsInfinity(displayedValue))
-                    throw new System.ArgumentOutOfRangeException("displayedValues", "Simulation value for CH" + index + " is not a finite number.");
+                    throw new ArgumentOutOfRangeException("displayedValues", "Simulation value for CH" + index + " is not a finite number.");
 
                 if (displayedValue < 0)
-                    throw new System.ArgumentOutOfRangeException("displayedValues", "Simulation value for CH" + index + " cannot be negative.");
+                    throw new ArgumentOutOfRangeException("displayedValues", "Simulation value for CH" + index + " cannot be negative.");
 
                 if (displayedValue != 0)
                     clearRequested = false;
@@ -301,10 +307,10 @@ namespace ForceView.Bluetooth
                     peak = await _client.ReadRv2PeakAsync();
 
                 if (peak == null || peak.RawCapacities == null || peak.RawCapacities.Length < 5)
-                    throw new System.InvalidOperationException("RV2 channel capacities are unavailable.");
+                    throw new InvalidOperationException("RV2 channel capacities are unavailable.");
 
-                var decimalPoint = System.Math.Max(0, System.Math.Min(4, peak.DecimalPoint));
-                var displayedDivisor = System.Math.Pow(10, decimalPoint);
+                var decimalPoint = Math.Max(0, Math.Min(4, peak.DecimalPoint));
+                var displayedDivisor = Math.Pow(10, decimalPoint);
 
                 // Capacity is checked per channel only on this path. A zero value still fails if
                 // its channel's capacity is missing while another channel is non-zero.
@@ -334,7 +340,7 @@ namespace ForceView.Bluetooth
         /// Same scan as the PPT matcher, but the header is 42 00 01 and the length field must be
         /// 10, matching the ten data bytes sent. The acknowledgment frame is still 8 bytes.
         /// </summary>
-        private static byte[] FindSimulatedPeakWriteReply(System.Collections.Generic.IList<byte> received, byte expectedAddress)
+        private static byte[] FindSimulatedPeakWriteReply(IList<byte> received, byte expectedAddress)
         {
             if (received == null || received.Count < 8)
                 return null;
@@ -369,26 +375,26 @@ namespace ForceView.Bluetooth
         private static void ValidateSimulatedPeakWriteReply(byte[] reply, byte expectedAddress)
         {
             if (reply == null || reply.Length != 8)
-                throw new System.InvalidOperationException("The RV2 simulated-peak acknowledgment was incomplete.");
+                throw new InvalidOperationException("The RV2 simulated-peak acknowledgment was incomplete.");
 
             if (reply[0] != expectedAddress
                 || reply[1] != 0x42
                 || reply[2] != 0x00
                 || reply[3] != 0x01)
             {
-                throw new System.InvalidOperationException("The RV2 simulated-peak acknowledgment contained an unexpected command header.");
+                throw new InvalidOperationException("The RV2 simulated-peak acknowledgment contained an unexpected command header.");
             }
 
             var reportedDataLength = (reply[4] << 8) | reply[5];
 
             if (reportedDataLength != 10)
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "The RV2 monitor reported writing " + reportedDataLength + " data bytes instead of 10.");
             }
 
             if (!Rv2Crc16.IsValid(reply))
-                throw new System.InvalidOperationException("The RV2 simulated-peak acknowledgment failed CRC validation.");
+                throw new InvalidOperationException("The RV2 simulated-peak acknowledgment failed CRC validation.");
         }
 
         /// <summary>
@@ -399,21 +405,21 @@ namespace ForceView.Bluetooth
         private static ushort ConvertSimulatedPeakToScaledWord(double displayedValue, double channelCapacity, int channel)
         {
             if (channelCapacity <= 0 || double.IsNaN(channelCapacity) || double.IsInfinity(channelCapacity))
-                throw new System.InvalidOperationException("RV2 capacity for CH" + channel + " is unavailable or invalid.");
+                throw new InvalidOperationException("RV2 capacity for CH" + channel + " is unavailable or invalid.");
 
             // A displayed full-scale reading becomes 1024, the maximum valid RV2
             // scaled-word value.
-            var scaled = System.Math.Round(
+            var scaled = Math.Round(
                 (displayedValue / channelCapacity) * 1024.0,
                 0,
-                System.MidpointRounding.AwayFromZero);
+                MidpointRounding.AwayFromZero);
 
             if (scaled < 0 || scaled > 1024)
             {
-                throw new System.ArgumentOutOfRangeException(
+                throw new ArgumentOutOfRangeException(
                     "displayedValue",
                     "Simulation value for CH" + channel + " must be between zero and its configured capacity of "
-                    + channelCapacity.ToString("0.####", System.Globalization.CultureInfo.CurrentCulture) + ".");
+                    + channelCapacity.ToString("0.####", CultureInfo.CurrentCulture) + ".");
             }
 
             return (ushort)scaled;
@@ -426,7 +432,7 @@ namespace ForceView.Bluetooth
         private static byte[] BuildSimulatedPeakCommand(byte address, ushort[] scaledValues)
         {
             if (scaledValues == null || scaledValues.Length != 5)
-                throw new System.ArgumentException("Exactly five RV2 channel values are required.", "scaledValues");
+                throw new ArgumentException("Exactly five RV2 channel values are required.", "scaledValues");
 
             // [Address] 42 00 01 02 60 32 05 01 01 00 00 02 FF [10 data bytes] CRCL CRCH
             var payload = new byte[24];
@@ -463,11 +469,11 @@ namespace ForceView.Bluetooth
         /// byte 24, then one 250-word CCM block at byte 2524. The last word read ends at byte 3023,
         /// so a 3026-byte reply leaves two bytes that are not parsed.
         /// </summary>
-        private static ForceView.Models.TonnageSignatureInfo ParseSignatureReply(byte[] reply, ForceView.Models.Rv2PeakReading peak)
+        private static TonnageSignatureInfo ParseSignatureReply(byte[] reply, Rv2PeakReading peak)
         {
             if (reply == null || reply.Length < 3026)
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "The RV2 signature reply was incomplete. Expected "
                     + 3026
                     + " bytes but received "
@@ -475,25 +481,25 @@ namespace ForceView.Bluetooth
             }
 
             if (peak == null)
-                throw new System.ArgumentNullException("peak");
+                throw new ArgumentNullException("peak");
 
             if (peak.RawCapacities == null || peak.RawCapacities.Length < 5)
-                throw new System.InvalidOperationException("RV2 channel capacities are unavailable.");
+                throw new InvalidOperationException("RV2 channel capacities are unavailable.");
 
-            var decimalPoint = System.Math.Max(0, System.Math.Min(4, peak.DecimalPoint));
-            var displayedDivisor = System.Math.Pow(10, decimalPoint);
+            var decimalPoint = Math.Max(0, Math.Min(4, peak.DecimalPoint));
+            var displayedDivisor = Math.Pow(10, decimalPoint);
 
-            var signature = new ForceView.Models.TonnageSignatureInfo
+            var signature = new TonnageSignatureInfo
             {
                 Protocol = TonnageMonitorProtocolType.Rv2,
-                XAxisType = ForceView.Models.SignatureXAxisType.PositionDegrees,
+                XAxisType = SignatureXAxisType.PositionDegrees,
 
                 DecimalPoint = decimalPoint,
                 LostSamples = 0,
                 SampleRate = 0,
                 PointCount = 250,
                 XInterval = 1.0,
-                CapturedAt = System.DateTime.Now,
+                CapturedAt = DateTime.Now,
                 Approved = false
             };
 
@@ -582,7 +588,7 @@ namespace ForceView.Bluetooth
         private static int ReadUInt16BigEndian(byte[] data, int offset)
         {
             if (data == null || offset < 0 || (offset + 1) >= data.Length)
-                throw new System.ArgumentOutOfRangeException("offset");
+                throw new ArgumentOutOfRangeException("offset");
 
             return (data[offset] << 8) | data[offset + 1];
         }

@@ -1,3 +1,8 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using ForceView.Models;
+
 namespace ForceView.Bluetooth
 {
     /// <summary>
@@ -10,18 +15,18 @@ namespace ForceView.Bluetooth
     /// The service does not draw signatures, rotate values, or modify the WPF
     /// controls. It only owns the device connection and emits completed readings.
     /// </summary>
-    public sealed class TonnageMonitorService : System.IDisposable
+    public sealed class TonnageMonitorService : IDisposable
     {
         private readonly ClassicTonnageMonitorClient _client = new ClassicTonnageMonitorClient();
         /// <summary>
         /// Every request to the monitor waits on this single-slot gate. A poll, signature, PPT or
         /// simulation request therefore never reads replies while another request is running.
         /// </summary>
-        private readonly System.Threading.SemaphoreSlim _requestGate = new System.Threading.SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _requestGate = new SemaphoreSlim(1, 1);
 
         private ITonnageMonitorProtocol _protocol;
-        private System.Threading.CancellationTokenSource _pollCancellation;
-        private System.Threading.Tasks.Task _pollTask;
+        private CancellationTokenSource _pollCancellation;
+        private Task _pollTask;
         private bool _pollRequestInProgress;
         private bool _disposed;
         private int _pollIntervalMilliseconds = 400;
@@ -33,11 +38,11 @@ namespace ForceView.Bluetooth
             _client.Error += Client_Error;
         }
 
-        public event System.EventHandler<TonnageReadingEventArgs> ReadingReceived;
-        public event System.EventHandler<ClassicConnectionStateEventArgs> ConnectionStateChanged;
-        public event System.EventHandler<TonnageMonitorStatusEventArgs> StatusChanged;
-        public event System.EventHandler<ClassicDataReceivedEventArgs> RawDataReceived;
-        public event System.EventHandler<ClassicErrorEventArgs> Error;
+        public event EventHandler<TonnageReadingEventArgs> ReadingReceived;
+        public event EventHandler<ClassicConnectionStateEventArgs> ConnectionStateChanged;
+        public event EventHandler<TonnageMonitorStatusEventArgs> StatusChanged;
+        public event EventHandler<ClassicDataReceivedEventArgs> RawDataReceived;
+        public event EventHandler<ClassicErrorEventArgs> Error;
 
         public ClassicConnectionState ConnectionState => _client.State;
         public bool IsConnected => _client.IsConnected;
@@ -57,8 +62,8 @@ namespace ForceView.Bluetooth
         public bool SupportsPpt => _protocol is ITonnageMonitorPptProtocol
             && LastReading != null
             && LastReading.CalibrationMode == 2;
-        public ForceView.Models.TonnageMonitorReading LastReading { get; private set; }
-        public ForceView.Models.TonnageSignatureInfo LastSignature { get; private set; }
+        public TonnageMonitorReading LastReading { get; private set; }
+        public TonnageSignatureInfo LastSignature { get; private set; }
         public string ConnectedDeviceName { get; private set; }
         public string ConnectedServiceId { get; private set; }
 
@@ -85,7 +90,7 @@ namespace ForceView.Bluetooth
         /// Connect to a Bluetooth service. The protocol is not guessed here;
         /// it is detected after the connection is open.
         /// </summary>
-        public async System.Threading.Tasks.Task ConnectAsync(string serviceId, string deviceName)
+        public async Task ConnectAsync(string serviceId, string deviceName)
         {
             ThrowIfDisposed();
 
@@ -109,12 +114,12 @@ namespace ForceView.Bluetooth
         /// Detect whether the connected monitor responds to the RV2 peak command.
         /// If it does not respond, check for an RV1 monitor.
         /// </summary>
-        public async System.Threading.Tasks.Task DetectProtocolAsync()
+        public async Task DetectProtocolAsync()
         {
             ThrowIfDisposed();
 
             if (!_client.IsConnected)
-                throw new System.InvalidOperationException("The tonnage monitor is not connected.");
+                throw new InvalidOperationException("The tonnage monitor is not connected.");
 
             StopPolling();
             _protocol = null;
@@ -140,7 +145,7 @@ namespace ForceView.Bluetooth
                     RaiseStatus("RV2 monitor detected.");
                     return;
                 }
-                catch (System.TimeoutException)
+                catch (TimeoutException)
                 {
                     // The RV2 command produced no valid reply. Treat this strictly as an
                     // RV2 detection timeout and continue with the RV1 search.
@@ -169,12 +174,12 @@ namespace ForceView.Bluetooth
         /// <summary>
         /// Perform one immediate query using the currently detected protocol.
         /// </summary>
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageMonitorReading> ReadOnceAsync()
+        public async Task<TonnageMonitorReading> ReadOnceAsync()
         {
             ThrowIfDisposed();
 
             if (_protocol == null || !_protocol.IsDetected)
-                throw new System.InvalidOperationException("The tonnage-monitor protocol has not been detected.");
+                throw new InvalidOperationException("The tonnage-monitor protocol has not been detected.");
 
             await _requestGate.WaitAsync();
 
@@ -193,15 +198,15 @@ namespace ForceView.Bluetooth
             }
         }
 
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageSignatureInfo> CaptureSignatureAsync()
+        public async Task<TonnageSignatureInfo> CaptureSignatureAsync()
         {
             ThrowIfDisposed();
 
             if (!IsConnected)
-                throw new System.InvalidOperationException("The tonnage monitor is not connected.");
+                throw new InvalidOperationException("The tonnage monitor is not connected.");
 
             if (_protocol == null || !_protocol.IsDetected)
-                throw new System.InvalidOperationException("The tonnage-monitor protocol has not been detected.");
+                throw new InvalidOperationException("The tonnage-monitor protocol has not been detected.");
 
             // Captured before StopPolling, which makes IsPolling false.
             var restartPolling = IsPolling;
@@ -221,7 +226,7 @@ namespace ForceView.Bluetooth
                 var signature = await _protocol.ReadSignatureAsync();
 
                 if (signature == null || !signature.HasData())
-                    throw new System.InvalidOperationException("The monitor returned no usable signature data.");
+                    throw new InvalidOperationException("The monitor returned no usable signature data.");
 
                 LastSignature = signature;
 
@@ -246,17 +251,17 @@ namespace ForceView.Bluetooth
             }
         }
 
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageMonitorPptInfo> ReadPptAsync()
+        public async Task<TonnageMonitorPptInfo> ReadPptAsync()
         {
             ThrowIfDisposed();
 
             if (!IsConnected)
-                throw new System.InvalidOperationException("The tonnage monitor is not connected.");
+                throw new InvalidOperationException("The tonnage monitor is not connected.");
 
             var pptProtocol = _protocol as ITonnageMonitorPptProtocol;
 
             if (pptProtocol == null)
-                throw new System.NotSupportedException("The connected tonnage monitor does not support PPT configuration.");
+                throw new NotSupportedException("The connected tonnage monitor does not support PPT configuration.");
 
             await _requestGate.WaitAsync();
 
@@ -278,7 +283,7 @@ namespace ForceView.Bluetooth
             }
         }
 
-        public async System.Threading.Tasks.Task<ForceView.Models.TonnageMonitorPptInfo> WritePptAsync(
+        public async Task<TonnageMonitorPptInfo> WritePptAsync(
             double ch1,
             double ch2,
             double ch3,
@@ -287,17 +292,17 @@ namespace ForceView.Bluetooth
             ThrowIfDisposed();
 
             if (!IsConnected)
-                throw new System.InvalidOperationException("The tonnage monitor is not connected.");
+                throw new InvalidOperationException("The tonnage monitor is not connected.");
 
             var pptProtocol = _protocol as ITonnageMonitorPptProtocol;
 
             if (pptProtocol == null)
-                throw new System.NotSupportedException("The connected tonnage monitor does not support PPT configuration.");
+                throw new NotSupportedException("The connected tonnage monitor does not support PPT configuration.");
 
             // Uses the cached reading, so a PPT write needs at least one peak read after
             // detection.
             if (LastReading == null || LastReading.CalibrationMode != 2)
-                throw new System.NotSupportedException("The connected tonnage monitor is not configured for PPT calibration.");
+                throw new NotSupportedException("The connected tonnage monitor is not configured for PPT calibration.");
 
             await _requestGate.WaitAsync();
 
@@ -337,18 +342,18 @@ namespace ForceView.Bluetooth
             // The monitor stores tenths, so the request is compared after rounding to one decimal;
             // 12.34 is expected back as 12.3. The 0.0001 tolerance absorbs floating-point error
             // from raw / 10.
-            var roundedRequest = System.Math.Round(requested, 1, System.MidpointRounding.AwayFromZero);
+            var roundedRequest = Math.Round(requested, 1, MidpointRounding.AwayFromZero);
 
-            if (System.Math.Abs(actual - roundedRequest) > 0.0001)
+            if (Math.Abs(actual - roundedRequest) > 0.0001)
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "PPT verification failed for CH" + channel
                     + ". Requested " + roundedRequest.ToString("0.0")
                     + ", but the monitor returned " + actual.ToString("0.0") + ".");
             }
         }
 
-        public async System.Threading.Tasks.Task WriteSimulatedPeaksAsync(
+        public async Task WriteSimulatedPeaksAsync(
             double ch0,
             double ch1,
             double ch2,
@@ -358,12 +363,12 @@ namespace ForceView.Bluetooth
             ThrowIfDisposed();
 
             if (!IsConnected)
-                throw new System.InvalidOperationException("The tonnage monitor is not connected.");
+                throw new InvalidOperationException("The tonnage monitor is not connected.");
 
             var simulationProtocol = _protocol as ITonnageMonitorSimulationProtocol;
 
             if (simulationProtocol == null)
-                throw new System.NotSupportedException("The connected tonnage-monitor protocol does not support simulated peak writes.");
+                throw new NotSupportedException("The connected tonnage-monitor protocol does not support simulated peak writes.");
 
             await _requestGate.WaitAsync();
 
@@ -384,7 +389,7 @@ namespace ForceView.Bluetooth
             }
         }
 
-        public System.Threading.Tasks.Task ClearSimulatedPeaksAsync()
+        public Task ClearSimulatedPeaksAsync()
         {
             // All zeros is the clear case. On RV2 it sends zero words without needing channel
             // capacities.
@@ -400,16 +405,16 @@ namespace ForceView.Bluetooth
             ThrowIfDisposed();
 
             if (!IsConnected)
-                throw new System.InvalidOperationException("The tonnage monitor is not connected.");
+                throw new InvalidOperationException("The tonnage monitor is not connected.");
 
             if (_protocol == null || !_protocol.IsDetected)
-                throw new System.InvalidOperationException("The monitor protocol has not been detected.");
+                throw new InvalidOperationException("The monitor protocol has not been detected.");
 
             // Prevents a second loop; calling again while polling does nothing.
             if (IsPolling)
                 return;
 
-            _pollCancellation = new System.Threading.CancellationTokenSource();
+            _pollCancellation = new CancellationTokenSource();
             var token = _pollCancellation.Token;
 
             // Not awaited. The loop reports its own failures through Error and stops itself.
@@ -446,7 +451,7 @@ namespace ForceView.Bluetooth
             _pollRequestInProgress = false;
         }
 
-        private async System.Threading.Tasks.Task PollLoopAsync(System.Threading.CancellationToken token)
+        private async Task PollLoopAsync(CancellationToken token)
         {
             try
             {
@@ -460,13 +465,13 @@ namespace ForceView.Bluetooth
                         {
                             await ReadOnceAsync();
                         }
-                        catch (System.TimeoutException exception)
+                        catch (TimeoutException exception)
                         {
                             RaiseError("The tonnage monitor did not respond.", exception);
                             StopPolling();
                             break;
                         }
-                        catch (System.Exception exception)
+                        catch (Exception exception)
                         {
                             RaiseError("Unable to read the tonnage monitor.", exception);
                             StopPolling();
@@ -480,10 +485,10 @@ namespace ForceView.Bluetooth
 
                     // Cancellation during the delay throws TaskCanceledException, which is caught
                     // below. The loop also ends quietly when the link drops.
-                    await System.Threading.Tasks.Task.Delay(PollIntervalMilliseconds, token);
+                    await Task.Delay(PollIntervalMilliseconds, token);
                 }
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 // Normal when the operator presses Stop.
             }
@@ -501,7 +506,7 @@ namespace ForceView.Bluetooth
                 handler(this, e);
         }
 
-        public async System.Threading.Tasks.Task DisconnectAsync()
+        public async Task DisconnectAsync()
         {
             // Returns quietly after Dispose instead of throwing.
             if (_disposed)
@@ -548,7 +553,7 @@ namespace ForceView.Bluetooth
                 handler(this, e);
         }
 
-        private void RaiseReading(ForceView.Models.TonnageMonitorReading reading)
+        private void RaiseReading(TonnageMonitorReading reading)
         {
             var handler = ReadingReceived;
 
@@ -564,7 +569,7 @@ namespace ForceView.Bluetooth
                 handler(this, new TonnageMonitorStatusEventArgs(message));
         }
 
-        private void RaiseError(string message, System.Exception exception)
+        private void RaiseError(string message, Exception exception)
         {
             var handler = Error;
 
@@ -575,7 +580,7 @@ namespace ForceView.Bluetooth
         private void ThrowIfDisposed()
         {
             if (_disposed)
-                throw new System.ObjectDisposedException(typeof(TonnageMonitorService).FullName);
+                throw new ObjectDisposedException(typeof(TonnageMonitorService).FullName);
         }
 
         public void Dispose()
@@ -597,17 +602,17 @@ namespace ForceView.Bluetooth
         }
     }
 
-    public sealed class TonnageReadingEventArgs : System.EventArgs
+    public sealed class TonnageReadingEventArgs : EventArgs
     {
-        public TonnageReadingEventArgs(ForceView.Models.TonnageMonitorReading reading)
+        public TonnageReadingEventArgs(TonnageMonitorReading reading)
         {
             Reading = reading;
         }
 
-        public ForceView.Models.TonnageMonitorReading Reading { get; private set; }
+        public TonnageMonitorReading Reading { get; private set; }
     }
 
-    public sealed class TonnageMonitorStatusEventArgs : System.EventArgs
+    public sealed class TonnageMonitorStatusEventArgs : EventArgs
     {
         public TonnageMonitorStatusEventArgs(string message)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -187,10 +188,8 @@ namespace ForceView.Demo
             }
 
             // The values are whole numbers, so the "0" format shows them without rounding loss.
-            var autoCells = string.Join(", ", System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(variationSet.AutoCellPercentages, value => value.ToString("0", CultureInfo.CurrentCulture) + "%")));
-            var monitor = string.Join(", ", System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(variationSet.MonitorPercentages, value => value.ToString("0", CultureInfo.CurrentCulture) + "%")));
+            var autoCells = string.Join(", ", variationSet.AutoCellPercentages.Select(value => value.ToString("0", CultureInfo.CurrentCulture) + "%"));
+            var monitor = string.Join(", ", variationSet.MonitorPercentages.Select(value => value.ToString("0", CultureInfo.CurrentCulture) + "%"));
 
             VariationPreviewText.Text =
                 "AutoCells (requested): " + autoCells + Environment.NewLine +
@@ -221,7 +220,7 @@ namespace ForceView.Demo
 
             // Parsed with the current culture, and NumberStyles.Number accepts group separators
             // such as "1,000".
-            if (!decimal.TryParse(PressCapacityTextBox.Text, System.Globalization.NumberStyles.Number, CultureInfo.CurrentCulture, out capacity))
+            if (!decimal.TryParse(PressCapacityTextBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out capacity))
             {
                 validationError = "Enter a valid press capacity.";
                 return false;
@@ -244,7 +243,7 @@ namespace ForceView.Demo
             holdSeconds = 0m;
             validationError = null;
 
-            if (!decimal.TryParse(HoldSecondsTextBox.Text, System.Globalization.NumberStyles.Number, CultureInfo.CurrentCulture, out holdSeconds))
+            if (!decimal.TryParse(HoldSecondsTextBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out holdSeconds))
             {
                 validationError = "Enter a valid hold time.";
                 return false;
@@ -427,7 +426,7 @@ namespace ForceView.Demo
                     {
                         autoCellResults = await AppServices.BleOrchestrator.SendSimulationPercentagesToAllAsync(
                             variationSet.AutoCellPercentages);
-                        autoCellSuccessCount = System.Linq.Enumerable.Count(autoCellResults, result => result.Succeeded);
+                        autoCellSuccessCount = autoCellResults.Count(result => result.Succeeded);
                         autoCellSummary = BuildCommandResultSummary("AutoCell hit", autoCellResults);
                     }
                     catch (Exception ex)
@@ -537,7 +536,7 @@ namespace ForceView.Demo
                     try
                     {
                         autoCellResults = await AppServices.BleOrchestrator.ClearSimulationOnAllAsync();
-                        autoCellSuccessCount = System.Linq.Enumerable.Count(autoCellResults, result => result.Succeeded);
+                        autoCellSuccessCount = autoCellResults.Count(result => result.Succeeded);
                         autoCellSummary = BuildCommandResultSummary("AutoCell zero", autoCellResults);
                     }
                     catch (Exception ex)
@@ -607,16 +606,16 @@ namespace ForceView.Demo
         {
             // Null results give "0 of 0 AutoCells." with no failure list.
             int total = results == null ? 0 : results.Count;
-            int success = results == null ? 0 : System.Linq.Enumerable.Count(results, result => result.Succeeded);
+            int success = results == null ? 0 : results.Count(result => result.Succeeded);
             string summary = commandDescription + " sent to " + success + " of " + total + " AutoCell" + (total == 1 ? string.Empty : "s") + ".";
 
             if (results == null)
                 return summary;
 
-            var failures = System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(results, result => !result.Succeeded),
-                    result => result.DeviceName + ": " + result.ErrorMessage));
+            var failures = results
+                .Where(result => !result.Succeeded)
+                .Select(result => result.DeviceName + ": " + result.ErrorMessage)
+                .ToArray();
 
             if (failures.Length > 0)
             {

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using ForceView.Bluetooth;
 
 namespace ForceView.Models
@@ -18,12 +20,12 @@ namespace ForceView.Models
 			this.TonnageSignatureInfo = new TonnageSignatureInfo();
 			this.TonnageMonitorReadingSource = CalibrationReadingSource.ConnectedDevice;
 			this.LoadCellReadingSource = CalibrationReadingSource.ConnectedDevice;
-			this.HitRecords = new System.Collections.Generic.List<CalibrationHitRecord>();
+			this.HitRecords = new List<CalibrationHitRecord>();
 			this.IsCompleted = false;
 			// CreatedAt is local time, and so are the other timestamps set in this file.
-			this.CreatedAt = System.DateTime.Now;
+			this.CreatedAt = DateTime.Now;
 		}
-		public System.DateTime CreatedAt { get; set; }
+		public DateTime CreatedAt { get; set; }
 		public CustomerPressInfo CustomerPressInfo { get; set; }
 		public TonnageMonitorInfo TonnageMonitorInfo { get; set; }
 		public LoadCellInfo LoadCellInfo { get; set; }
@@ -32,14 +34,14 @@ namespace ForceView.Models
 		public TonnageSignatureInfo TonnageSignatureInfo { get; set; }
 		public CalibrationReadingSource TonnageMonitorReadingSource { get; set; }
 		public CalibrationReadingSource LoadCellReadingSource { get; set; }
-		public System.Collections.Generic.List<CalibrationHitRecord> HitRecords { get; set; }
+		public List<CalibrationHitRecord> HitRecords { get; set; }
 		public bool LinearityApproved { get; set; }
 		public bool IsCompleted { get; set; }
 		/// <summary>
 		/// Stays null on a new draft. The constructor sets IsCompleted to false but does not link
 		/// the two.
 		/// </summary>
-		public System.Nullable<System.DateTime> CompletedAt { get; set; }
+		public DateTime? CompletedAt { get; set; }
 	}
 
 	public sealed class CustomerPressInfo
@@ -53,7 +55,7 @@ namespace ForceView.Models
 		public string Phone { get; set; } = string.Empty;
 		public string ServiceOrder { get; set; } = string.Empty;
 		public string CalibratedBy { get; set; } = string.Empty;
-		public System.DateTime CalibrationDate { get; set; } = System.DateTime.Today;
+		public DateTime CalibrationDate { get; set; } = DateTime.Today;
 		public string PressManufacturer { get; set; } = string.Empty;
 		public string PressNumber { get; set; } = string.Empty;
 		public string PressModel { get; set; } = string.Empty;
@@ -217,7 +219,7 @@ namespace ForceView.Models
 		public int SampleRate { get; set; }
 		public int PointCount { get; set; }
 		public double XInterval { get; set; }
-		public System.Nullable<System.DateTime> CapturedAt { get; set; }
+		public DateTime? CapturedAt { get; set; }
 		public bool Approved { get; set; }
 
 		/// <summary>
@@ -259,7 +261,7 @@ namespace ForceView.Models
 			this.SampleRate = 0;
 			this.PointCount = 0;
 			this.XInterval = 0.0;
-			this.CapturedAt = default(System.Nullable<System.DateTime>);
+			this.CapturedAt = null;
 			this.Approved = false;
 		}
 
@@ -289,12 +291,12 @@ namespace ForceView.Models
 		{
 			this.TonnageMonitor = new CalibrationReadingSnapshot();
 			this.LoadCells = new CalibrationReadingSnapshot();
-			this.RecordedAt = System.DateTime.Now;
+			this.RecordedAt = DateTime.Now;
 		}
 		public int HitNumber { get; set; }
 		public CalibrationReadingSnapshot TonnageMonitor { get; set; }
 		public CalibrationReadingSnapshot LoadCells { get; set; }
-		public System.DateTime RecordedAt { get; set; }
+		public DateTime RecordedAt { get; set; }
 		/// <summary>
 		/// A null snapshot or an empty channel array gives a total of 0 rather than an exception.
 		/// </summary>
@@ -311,7 +313,7 @@ namespace ForceView.Models
 			{
 				// Below 1e-6 the result is 0 instead of an infinite or NaN value from dividing by
 				// zero.
-				if (System.Math.Abs(this.LoadCellTotal) < 0.000001)
+				if (Math.Abs(this.LoadCellTotal) < 0.000001)
 				{
 					return 0.0;
 				}
@@ -336,11 +338,11 @@ namespace ForceView.Models
 			// Always five slots. The setter is private, so values are written into this array in
 			// place.
 			this.Channels = new double[5];
-			this.Timestamp = System.DateTime.Now;
+			this.Timestamp = DateTime.Now;
 		}
 		public double[] Channels { get; private set; }
 		public CalibrationReadingSource Source { get; set; }
-		public System.DateTime Timestamp { get; set; }
+		public DateTime Timestamp { get; set; }
 	}
 	/// <summary>
 	/// Summary of a stored session. There is no constructor, so the string fields start null.
@@ -349,8 +351,8 @@ namespace ForceView.Models
 	{
 		public string SessionId { get; set; }
 		public string SessionName { get; set; }
-		public System.DateTime CreatedAt { get; set; }
-		public System.DateTime ModifiedAt { get; set; }
+		public DateTime CreatedAt { get; set; }
+		public DateTime ModifiedAt { get; set; }
 		public bool IsCompleted { get; set; }
 		public int HitCount { get; set; }
 		public string Company { get; set; }

@@ -286,7 +286,7 @@ namespace ForceView.Services
       return new FormattedText(
         text ?? string.Empty,
         CultureInfo.CurrentCulture,
-        System.Windows.FlowDirection.LeftToRight,
+        FlowDirection.LeftToRight,
         typeface,
         fontSize,
         brush,
